@@ -14,9 +14,11 @@ using System.IO.Compression;
 
 internal sealed class AgentApp : ApplicationContext
 {
-    private const string ApiBase = "https://seo-portal.example/api/v1/nb-ai-seo";
-    private const string ProductUrl = "https://seo-portal.example/app/ai-seo";
-    private const string RuntimeZipUrl = "https://seo-portal.example/downloads/ai-seo/MilaLor-AI-SEO-Runtime.zip";
+    // The portal's base address comes from NB_AI_SEO_PORTAL; unset, it is the production host.
+    private static readonly string PortalBase = (Environment.GetEnvironmentVariable("NB_AI_SEO_PORTAL") ?? "https://seo-portal.example").TrimEnd('/');
+    private static readonly string ApiBase = PortalBase + "/api/v1/nb-ai-seo";
+    private static readonly string ProductUrl = PortalBase + "/app/ai-seo";
+    private static readonly string RuntimeZipUrl = PortalBase + "/downloads/ai-seo/MilaLor-AI-SEO-Runtime.zip";
     private const string AgentVersion = "0.9.6";
 
     private readonly NotifyIcon _notify;
@@ -202,6 +204,7 @@ internal sealed class AgentApp : ApplicationContext
     public bool IsWorkerAlive { get { return WorkerAlive(); } }
     public string DataDir { get { return _dataDir; } }
     public string Version { get { return AgentVersion; } }
+    public string DashboardUrl { get { return ProductUrl; } }
     public string NextStep { get { return _nextStep; } }
     public string StepsText { get { return _stepsText; } }
     public string CountsText { get { return _countsText; } }
@@ -1143,7 +1146,7 @@ internal sealed class AgentApp : ApplicationContext
     private static string Trunc(string s, int n)
     {
         if (string.IsNullOrEmpty(s)) return "";
-        if (s.Length > n) return s.Substring(0, n - 1) + "...";
+        if (s.Length > n) return s.Substring(0, n - 3) + "...";
         return s;
     }
 }

@@ -235,7 +235,7 @@ internal sealed class StatusForm : Form
         var btnOpen = new Button { Text = "Open dashboard", Left = 18, Top = 546, Width = 130, Height = 32 };
         // Opens the dashboard address through the shell, normally in the default browser; any
         // launch failure is ignored.
-        btnOpen.Click += (_, __) => { try { System.Diagnostics.Process.Start("https://agent-portal.example/app/ai-seo"); } catch {} };
+        btnOpen.Click += (_, __) => { try { System.Diagnostics.Process.Start(_app.DashboardUrl); } catch {} };
         var btnLog = new Button { Text = "Open logs", Left = 158, Top = 546, Width = 100, Height = 32 };
         // Opens Explorer on the app's data directory; any launch failure is ignored.
         btnLog.Click += (_, __) => { try { System.Diagnostics.Process.Start("explorer.exe", _app.DataDir); } catch {} };
