@@ -310,7 +310,7 @@ internal sealed class AgentApp : ApplicationContext
             catch { }
             if (!string.IsNullOrEmpty(actBlock))
             {
-                string srv = actBlock.Replace("\\n", "\r\n");
+                string srv = actBlock.Replace("\n", "\r\n");
                 _activityText = string.IsNullOrEmpty(localAct) ? srv : (localAct + "\r\n" + srv);
             }
             else if (!string.IsNullOrEmpty(localAct))
@@ -469,6 +469,8 @@ internal sealed class AgentApp : ApplicationContext
             }
 
             Heartbeat();
+            // A revoked purchase (or a failed re-activation) dropped the session: the worker stays stopped.
+            if (string.IsNullOrEmpty(_sessionToken)) return;
             EnsureBundledRuntime(false);
             EnsureWorkerRunning(false);
         }
@@ -852,7 +854,8 @@ internal sealed class AgentApp : ApplicationContext
 
     private void StopWorker()
     {
-        try { if (_worker != null && !_worker.HasExited) _worker.Kill(); }
+        // Kill does not wait: until the worker has exited, WorkerAlive (from the menu) could adopt it again.
+        try { if (_worker != null && !_worker.HasExited) { _worker.Kill(); _worker.WaitForExit(5000); } }
         catch { }
         _worker = null;
         int pid = ReadWorkerPid();
