@@ -57,7 +57,7 @@ internal sealed class AgentRun : IDisposable
         {
             Directory.CreateDirectory(Path.Combine(DataDir, "runtime"));
             File.Copy(Path.Combine(BaseDir, "node.exe"), Path.Combine(DataDir, "runtime", "node.exe"));
-            CopyTree(Path.Combine(BaseDir, "pack", "worker"), Path.Combine(DataDir, "worker"));
+            Call("TryCopyTree", Path.Combine(BaseDir, "pack", "worker"), Path.Combine(DataDir, "worker"));
         }
         // Under Mono the ApplicationData folder follows XDG_CONFIG_HOME.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
@@ -168,16 +168,6 @@ internal sealed class AgentRun : IDisposable
         {
             Assert.True(DateTime.UtcNow < end, "Timed out waiting for: " + what);
             Thread.Sleep(50);
-        }
-    }
-
-    public static void CopyTree(string src, string dest)
-    {
-        foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(dest, f.Substring(src.Length + 1));
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            File.Copy(f, target, true);
         }
     }
 

@@ -208,7 +208,7 @@ public class JobTests
         string runtime = Path.Combine(AgentRun.BaseDir, "runtime"), worker = Path.Combine(AgentRun.BaseDir, "worker");
         Directory.CreateDirectory(runtime);
         File.Copy(Path.Combine(AgentRun.BaseDir, "node.exe"), Path.Combine(runtime, "node.exe"), true);
-        AgentRun.CopyTree(Path.Combine(AgentRun.BaseDir, "pack", "worker"), worker);
+        AgentRun.Call("TryCopyTree", Path.Combine(AgentRun.BaseDir, "pack", "worker"), worker);
         File.WriteAllText(Path.Combine(worker, "bundled.txt"), "shipped beside the exe");
         try
         {
