@@ -824,6 +824,8 @@ internal sealed class AgentApp : ApplicationContext
             // Tell worker where the agent config lives.
             psi.EnvironmentVariables["NB_AI_SEO_CONFIG"] = _configPath;
             _worker = Process.Start(psi);
+            // Drain the worker's output, or its log lines pile up in the pipes.
+            if (_worker != null) { _worker.BeginOutputReadLine(); _worker.BeginErrorReadLine(); }
             WriteWorkerPid(_worker != null ? _worker.Id : 0);
             Log("Worker started pid=" + (_worker != null ? _worker.Id.ToString() : "?"));
             SetStatus(_connected, "Execution worker started");
@@ -845,11 +847,17 @@ internal sealed class AgentApp : ApplicationContext
             try
             {
                 Process p = Process.GetProcessById(pid);
-                if (p != null && !p.HasExited) { _worker = p; return true; }
+                if (p != null && !p.HasExited && IsNode(p)) { _worker = p; return true; }
             }
             catch { }
         }
         return false;
+    }
+
+    // A worker.pid left by a crash or before a reboot may name another process by now.
+    private static bool IsNode(Process p)
+    {
+        return string.Equals(Path.GetFileNameWithoutExtension(p.ProcessName), "node", StringComparison.OrdinalIgnoreCase);
     }
 
     private void StopWorker()
@@ -864,7 +872,7 @@ internal sealed class AgentApp : ApplicationContext
             try
             {
                 Process p = Process.GetProcessById(pid);
-                if (p != null && !p.HasExited) p.Kill();
+                if (p != null && !p.HasExited && IsNode(p)) p.Kill();
             }
             catch { }
         }

@@ -1,5 +1,6 @@
 // One test a job of shared/JOBS.md, driving AgentApp through its window and tray menu.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -257,9 +258,32 @@ public class JobTests
             AgentRun.Until(() => File.Exists(activity), "the worker's activity");
             Assert.Contains("Worker ready on " + run.Saved("deviceId"), File.ReadAllText(activity));
 
+            // The restarted worker logs a lot; its writes complete only if the agent reads them.
+            File.WriteAllText(Path.Combine(run.DataDir, "worker", "worker.js"),
+                "let n = 2; const done = () => --n || require('fs').writeFileSync('logged', '');\n"
+                + "process.stdout.write('log line\\n'.repeat(100000), done); process.stderr.write('log line\\n'.repeat(100000), done);\n"
+                + "setInterval(() => {}, 60000);\n");
             run.Menu("Start / restart worker");
             AgentRun.Until(() => run.WorkerPid > 0 && run.WorkerPid != pid, "a restarted worker");
             AgentRun.Until(() => !Alive(pid), "the old worker stopped");
+            AgentRun.Until(() => File.Exists(Path.Combine(run.DataDir, "worker", "logged")), "the worker's output read");
+
+            // The worker crashed and worker.pid now names another process: the heartbeat and the
+            // menu's restart start a new worker and leave that process alone.
+            foreach (Action restart in new Action[] { () => run.Tick("_timer"), () => run.Menu("Start / restart worker") })
+            {
+                using (Process other = Process.Start("sleep", "60"))
+                {
+                    pid = run.WorkerPid;
+                    Process.GetProcessById(pid).Kill();
+                    AgentRun.Until(() => !Alive(pid), "the worker gone");
+                    File.WriteAllText(Path.Combine(run.DataDir, "worker.pid"), other.Id.ToString());
+                    restart();
+                    AgentRun.Until(() => Alive(run.WorkerPid), "a new worker");
+                    Assert.False(other.HasExited);
+                    other.Kill();
+                }
+            }
         }
     }
 
