@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Reflection;
 using System.Collections.Generic;
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 
 internal sealed class AgentApp : ApplicationContext
 {
@@ -245,12 +246,12 @@ internal sealed class AgentApp : ApplicationContext
             {
                 string reason = JsonString(resp, "reason");
                 if (string.IsNullOrEmpty(reason)) reason = JsonString(resp, "nextStep");
-                _nextStep = string.IsNullOrEmpty(reason) ? "Access blocked — check purchase / grant." : UnescapeJson(reason);
+                _nextStep = string.IsNullOrEmpty(reason) ? "Access blocked — check purchase / grant." : reason;
                 ApplyStatusUi();
                 return;
             }
             string ns = JsonString(resp, "nextStep");
-            if (!string.IsNullOrEmpty(ns)) _nextStep = UnescapeJson(ns);
+            if (!string.IsNullOrEmpty(ns)) _nextStep = ns;
             string campBlock = JsonObjectNear(resp, "campaigns");
             if (!string.IsNullOrEmpty(campBlock))
             {
@@ -259,7 +260,7 @@ internal sealed class AgentApp : ApplicationContext
                 string cnm = JsonString(campBlock, "latestName");
                 if (!string.IsNullOrEmpty(cid)) _campaignId = cid;
                 if (!string.IsNullOrEmpty(cst)) _campaignStatus = cst;
-                if (!string.IsNullOrEmpty(cnm)) _campaignName = UnescapeJson(cnm);
+                if (!string.IsNullOrEmpty(cnm)) _campaignName = cnm;
             }
             int pending = 0, running = 0, done = 0, failed = 0, needsHuman = 0;
             string countsBlock = JsonObjectNear(resp, "counts");
@@ -289,7 +290,7 @@ internal sealed class AgentApp : ApplicationContext
                 string label = JsonString(block, "label");
                 if (string.IsNullOrEmpty(label)) continue;
                 bool isDone = JsonBool(block, "done");
-                sb.Append(isDone ? "✓" : "○").Append("  ").Append(UnescapeJson(label)).Append("\r\n");
+                sb.Append(isDone ? "✓" : "○").Append("  ").Append(label).Append("\r\n");
             }
             if (sb.Length > 0) _stepsText = sb.ToString().TrimEnd();
             string actBlock = JsonStringMultiline(resp, "activityText");
@@ -399,7 +400,9 @@ internal sealed class AgentApp : ApplicationContext
             try { Process.Start("explorer.exe", _dataDir); } catch { }
         });
         menu.Items.Add("Exit", null, delegate { RequestExit(); });
+        ContextMenuStrip old = _notify.ContextMenuStrip;
         _notify.ContextMenuStrip = menu;
+        if (old != null && !old.Visible) old.Dispose();
     }
 
     public void RepairRuntime()
@@ -507,17 +510,20 @@ internal sealed class AgentApp : ApplicationContext
                 Balloon("Activation failed", msg);
                 if (interactive)
                 {
-                    ShowUi();
-                    try
+                    _ui.BeginInvoke((MethodInvoker)delegate
                     {
-                        MessageBox.Show(
-                            _ui,
-                            msg + "\n\nGet a valid install key from:\n" + ProductUrl,
-                            "MilaLor AI SEO — Activation failed",
-                            MessageBoxButtons.OK,
-                            MessageBoxIcon.Warning);
-                    }
-                    catch { }
+                        ShowUi();
+                        try
+                        {
+                            MessageBox.Show(
+                                _ui,
+                                msg + "\n\nGet a valid install key from:\n" + ProductUrl,
+                                "MilaLor AI SEO — Activation failed",
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Warning);
+                        }
+                        catch { }
+                    });
                 }
             }
             return;
@@ -619,6 +625,7 @@ internal sealed class AgentApp : ApplicationContext
         {
             if (!force && HasBundledNode() && HasWorkerJs() && HasPlaywright())
                 return;
+            if (force) StopWorker();   // a running worker holds its files
 
             SetStatus(_connected, "Installing bundled runtime (one-time)…");
             Balloon("MilaLor AI SEO", "Installing bundled Node + browser engine. This is automatic.");
@@ -761,6 +768,7 @@ internal sealed class AgentApp : ApplicationContext
         return dataNode;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]   // the menu's restart and the background tick may both get here
     private void EnsureWorkerRunning(bool forceRestart)
     {
         if (forceRestart) StopWorker();
@@ -804,7 +812,7 @@ internal sealed class AgentApp : ApplicationContext
                     pi.CreateNoWindow = true;
                     pi.UseShellExecute = false;
                     Process p = Process.Start(pi);
-                    if (p != null) p.WaitForExit(300000);
+                    if (p != null) using (p) p.WaitForExit(300000);
                 }
             }
             catch (Exception ex) { Log("npm install playwright: " + ex.Message); }
@@ -892,7 +900,7 @@ internal sealed class AgentApp : ApplicationContext
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             Process x = Process.Start(psi);
-            if (x != null) x.WaitForExit(8000);
+            if (x != null) using (x) x.WaitForExit(8000);
         }
         catch { }
     }
@@ -1144,7 +1152,11 @@ internal sealed class AgentApp : ApplicationContext
     private static string UnescapeJson(string s)
     {
         if (string.IsNullOrEmpty(s)) return "";
-        return s.Replace("\\n", "\n").Replace("\\r", "").Replace("\\\"", "\"").Replace("\\\\", "\\");
+        return Regex.Replace(s, "\\\\([nr\"\\\\])", delegate (Match m)
+        {
+            string c = m.Groups[1].Value;
+            return c == "n" ? "\n" : c == "r" ? "" : c;
+        });
     }
 
     private static bool JsonBool(string json, string key)
