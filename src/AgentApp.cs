@@ -468,7 +468,7 @@ internal sealed class AgentApp : ApplicationContext
             {
                 bool interactive = Interlocked.Exchange(ref _userActivatePending, 0) == 1;
                 Activate(interactive);
-              return;
+                return;
             }
 
             Heartbeat();
@@ -631,7 +631,7 @@ internal sealed class AgentApp : ApplicationContext
             Balloon("MilaLor AI SEO", "Installing bundled Node + browser engine. This is automatic.");
             Log("EnsureBundledRuntime force=" + force);
 
-            String baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             // 1) copy from the folders next to the executable
             TryCopyTree(Path.Combine(baseDir, "runtime"), _runtimeDir);
             TryCopyTree(Path.Combine(baseDir, "worker"), _workerDir);
@@ -677,7 +677,7 @@ internal sealed class AgentApp : ApplicationContext
             SetStatus(_connected, "Downloading runtime pack (~350 MB)…");
             using (WebClient wc = new WebClient())
             {
-                wc.Headers["User-Agent"] = "MilaLor-AI-SEO-Agent/0.9.6";
+                wc.Headers["User-Agent"] = "MilaLor-AI-SEO-Agent/" + AgentVersion;
                 wc.DownloadFile(RuntimeZipUrl, zipPath);
             }
         }
