@@ -61,17 +61,15 @@ internal static class Program
         // the shortcut again (or when we need to surface its window).
         try
         {
-            bool evCreated;
             // In AutoReset mode, each Set releases one waiting thread and then the event resets
             // itself.
-            ShowEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventGlobal, out evCreated);
+            ShowEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventGlobal);
         }
         catch
         {
             try
             {
-                bool evCreated;
-                ShowEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventLocal, out evCreated);
+                ShowEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventLocal);
             }
             catch { ShowEvent = null; }
         }
